@@ -87,7 +87,7 @@ internal sealed class Tunnel : IDisposable
             using var direct = new HttpClient(new HttpClientHandler { UseProxy=false }) { Timeout=TimeSpan.FromSeconds(20) };
             // With the tunnel up, a request that bypasses the proxy must leave from the same exit
             // IP, which shows system traffic really goes through the VPN.
-            if(ExtractIp(await direct.GetStringAsync("https://1.1.1.1/cdn-cgi/trace",ct))!=exitIp)
+            if(ExtractIp(await direct.GetStringAsync(Environment.GetEnvironmentVariable("TRACE_URL") ?? "https://1.1.1.1/cdn-cgi/trace",ct))!=exitIp)
                 throw new Exception("Системный трафик не проходит через выбранный VPN. Подключение остановлено.");
             if(!Running)throw new Exception("Xray завершился во время проверки.");
             return exitIp;
@@ -123,7 +123,7 @@ internal sealed class Tunnel : IDisposable
 
     internal static async Task<string> VerifyExit(HttpClient client, CancellationToken ct)
     {
-        var ip = ExtractIp(await client.GetStringAsync("https://1.1.1.1/cdn-cgi/trace", ct));
+        var ip = ExtractIp(await client.GetStringAsync(Environment.GetEnvironmentVariable("TRACE_URL") ?? "https://1.1.1.1/cdn-cgi/trace", ct));
         if (!IPAddress.TryParse(ip, out _)) throw new Exception("VPN не передаёт данные.");
         return ip;
     }
